@@ -1,0 +1,13 @@
+namespace Application.Common.Umbraco.Models.Configuration;
+
+/// <summary>
+/// Cache settings.
+/// </summary>
+public class CacheSettings {
+  /// <summary>
+  /// Zero or a negative duration turns caching off through IsEnabled.
+  /// </summary>
+  public const string ConfigurationKey = "Application:Cache";
+  public int DurationInSeconds { get; set; } = 60;
+  public bool IsEnabled => DurationInSeconds > 0;
+}
