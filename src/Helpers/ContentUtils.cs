@@ -16,6 +16,11 @@ public static class ContentUtils
         "data:image/gif;base64,R0lGODlhAQABAAAAACH5BAEKAAEALAAAAAABAAEAAAICTAEAOw==";
 
     /// <summary>
+    ///     The Vimeo oEmbed endpoint that the video preview asks for the thumbnail.
+    /// </summary>
+    public static string VimeoOEmbedUrl = "https://vimeo.com/api/oembed.json";
+
+    /// <summary>
     ///     Checks if the provided URL is a video resource.
     /// </summary>
     /// <param name="url">URL to check</param>
@@ -159,7 +164,7 @@ public static class ContentUtils
 
         if (vimeoRegexResult.Success)
         {
-            var apiUrl = $"https://vimeo.com/api/oembed.json?url={videoUrl}";
+            var apiUrl = $"{VimeoOEmbedUrl}?url={videoUrl}";
             using var httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromSeconds(1);
 

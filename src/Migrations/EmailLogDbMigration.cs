@@ -47,20 +47,20 @@ public class EmailLogDbMigration : INotificationHandler<UmbracoApplicationStarti
 
     var upgrader = new Upgrader(executioner);
     // Runs only steps after the last recorded state, so the table is created once per database.
-    upgrader.Execute(_migrationPlanExecutor, _scopeProvider, _keyValueService);
+    upgrader.ExecuteAsync(_migrationPlanExecutor, _scopeProvider, _keyValueService).GetAwaiter().GetResult();
   }
 }
 
-public class EmailLogCreateTable : MigrationBase {
+public class EmailLogCreateTable : AsyncMigrationBase {
   #region INIT
 
   public EmailLogCreateTable(IMigrationContext context) : base(context) { }
 
   #endregion
 
-  #region Overrides of MigrationBase
+  #region Overrides of AsyncMigrationBase
 
-  protected override void Migrate() {
+  protected override Task MigrateAsync() {
     Logger.LogDebug("Running migration '{MigrationStep}'", nameof(EmailLogCreateTable));
 
     // The existence check makes the step safe where the table was created by other means.
@@ -69,6 +69,7 @@ public class EmailLogCreateTable : MigrationBase {
     } else {
       Logger.LogDebug("The database table '{DbTable}' already exists, skipping", "_EmailLog");
     }
+    return Task.CompletedTask;
   }
 
   #endregion

@@ -17,14 +17,13 @@ public class CacheService
     private readonly ILogger<CacheService> _logger;
     private readonly IWebHostEnvironment _webHostEnvironment;
     private readonly UmbracoHelperService _umbracoHelperService;
-    private readonly RuntimeMinificationSettings _runtimeMinificationSettings;
     private readonly IUmbracoVersion _umbracoVersion;
     private readonly IEntryAssemblyMetadata _entryAssemblyMetadata;
     private readonly CacheSettings _cacheSettings;
     private readonly TimeSpan _cacheDuration;
 
     public CacheService(AppCaches appCaches, ILogger<CacheService> logger, IWebHostEnvironment webHostEnvironment,
-        UmbracoHelperService umbracoHelperService, IOptions<RuntimeMinificationSettings> runtimeMinificationSettings,
+        UmbracoHelperService umbracoHelperService,
         IUmbracoVersion umbracoVersion, IEntryAssemblyMetadata entryAssemblyMetadata,
         IOptions<CacheSettings> cacheSettings)
     {
@@ -32,7 +31,6 @@ public class CacheService
         _logger = logger;
         _webHostEnvironment = webHostEnvironment;
         _umbracoHelperService = umbracoHelperService;
-        _runtimeMinificationSettings = runtimeMinificationSettings.Value;
         _umbracoVersion = umbracoVersion;
         _entryAssemblyMetadata = entryAssemblyMetadata;
         _cacheSettings = cacheSettings.Value;
@@ -49,8 +47,9 @@ public class CacheService
     public virtual string CacheBusterValue => _runtimeCache.GetCacheItem(BuildKey<CacheService>("CacheBusterValue"),
         () =>
         {
-            // The minification version wins when set; otherwise the entry assembly name stands in.
-            var version = _runtimeMinificationSettings.Version ?? (string?) _entryAssemblyMetadata.Name;
+            // Umbraco no longer has runtime minification with its own version, so the entry
+            // assembly name stands in.
+            var version = _entryAssemblyMetadata.Name;
             var semanticVersion = _umbracoVersion.SemanticVersion.ToString();
             var informationalVersion = _entryAssemblyMetadata.InformationalVersion;
             return $"{version}_{semanticVersion}_{informationalVersion}".GenerateHash();

@@ -28,7 +28,6 @@ using Umbraco.Cms.Web.Common.DependencyInjection;
 using Application.Common.Models;
 using Application.Common.Umbraco.Models.Database;
 using Application.Common.Umbraco.Models.Configuration;
-using Application.Common.Constants;
 using Application.Common.Helpers;
 using Application.Common.Extensions;
 using System.Reflection;
@@ -70,7 +69,7 @@ namespace Application.Common.Umbraco.Services
 
             foreach (var workflow in emailWorkflows)
             {
-                if (string.IsNullOrWhiteSpace(workflow.FromAddress))
+                if (string.IsNullOrWhiteSpace(workflow.From))
                 {
                     throw new ArgumentNullException("Sender address can't be empty");
                 }
@@ -277,9 +276,10 @@ namespace Application.Common.Umbraco.Services
                 }
             }
 
-            // The body is wrapped only when the flag is set and the text already contains <html.
-            // Both public callers pass false, so this runs only through direct calls.
-            if (optimizeBodyHtml && body.Contains("<html", StringComparison.OrdinalIgnoreCase)) 
+            // The body is wrapped only when the flag is set and the text is not yet a whole
+            // document (has no <html). Both public callers pass false, so this runs only through
+            // direct calls.
+            if (optimizeBodyHtml && !body.Contains("<html", StringComparison.OrdinalIgnoreCase)) 
             {
                 var optimizedBody = string.Empty;
                 optimizedBody += "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">";
