@@ -1,0 +1,124 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Moq;
+using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Models;
+using Umbraco.Cms.Core.Models.PublishedContent;
+using Umbraco.Cms.Core.Services;
+using Umbraco.Cms.Core.Strings;
+using File = System.IO.File;
+
+namespace Application.Common.Umbraco.Tests;
+
+/// <summary>
+/// The example site booted once in-process on a copy of example/ in a temporary folder (SQLite,
+/// unattended install), with the SMTP sink from stubs/ on a free loopback port, and a published
+/// Home page with the child pages /error/404.
+/// </summary>
+public sealed class SiteFixture : IAsyncLifetime
+{
+    private readonly CancellationTokenSource _stop = new();
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("example-site-").FullName;
+    public string MailFolder => Path.Combine(Root, "mail");
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public HttpClient Client { get; private set; } = null!;
+    public IServiceProvider Services => Factory.Services;
+
+    public async Task InitializeAsync()
+    {
+        var example = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(example, "example", "Example.csproj"))) example = Path.GetDirectoryName(example)!;
+        example = Path.Combine(example, "example");
+        foreach (var file in Directory.EnumerateFiles(example, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(example, file);
+            if (relative.Split(Path.DirectorySeparatorChar)[0] is "bin" or "obj" or "umbraco") continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, relative))!);
+            File.Copy(file, Path.Combine(Root, relative));
+        }
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        _ = SmtpSink.Start(port, MailFolder, _stop.Token);
+
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
+            .UseContentRoot(Root)
+            .UseEnvironment("Development")
+            .UseSetting("Umbraco:CMS:Global:Smtp:Port", port.ToString()));
+        Client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        await CreatePagesAsync();
+    }
+
+    private async Task CreatePagesAsync()
+    {
+        var templateService = Services.GetRequiredService<ITemplateService>();
+        var view = await File.ReadAllTextAsync(Path.Combine(Root, "Views", "Page.cshtml"));
+        var template = (await templateService.CreateAsync("Page", "Page", view, Constants.Security.SuperUserKey)).Result;
+        var pageType = new ContentType(Services.GetRequiredService<IShortStringHelper>(), -1)
+        {
+            Alias = "page", Name = "Page", AllowedAsRoot = true, AllowedTemplates = new[] { template }
+        };
+        pageType.SetDefaultTemplate(template);
+        await Services.GetRequiredService<IContentTypeService>().CreateAsync(pageType, Constants.Security.SuperUserKey);
+
+        var contentService = Services.GetRequiredService<IContentService>();
+        var parentId = -1;
+        foreach (var name in new[] { "Home", "error", "404" })
+        {
+            var page = contentService.Create(name, parentId, "page");
+            contentService.Save(page);
+            contentService.Publish(page, new[] { "*" });
+            parentId = page.Id;
+        }
+    }
+
+    /// <summary>
+    /// Sets the current request of the site's IHttpContextAccessor for the calling test.
+    /// </summary>
+    public HttpContext SetRequest(string? cookie = null)
+    {
+        var context = new DefaultHttpContext { RequestServices = Services };
+        context.Request.Scheme = "https";
+        context.Request.Host = new HostString("site.test");
+        if (cookie != null) context.Request.Headers.Cookie = cookie;
+        Services.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
+        return context;
+    }
+
+    /// <summary>
+    /// Published content whose properties hold the given values.
+    /// </summary>
+    public static IPublishedContent Content(params (string Alias, object? Value)[] properties)
+    {
+        var content = new Mock<IPublishedContent> { DefaultValue = DefaultValue.Mock };
+        content.Setup(x => x.GetProperty(It.IsAny<string>())).Returns((IPublishedProperty?)null);
+        foreach (var (alias, value) in properties)
+        {
+            var property = new Mock<IPublishedProperty> { DefaultValue = DefaultValue.Mock };
+            property.Setup(x => x.Alias).Returns(alias);
+            property.Setup(x => x.HasValue(It.IsAny<string>(), It.IsAny<string>())).Returns(value != null);
+            property.Setup(x => x.GetValue(It.IsAny<string>(), It.IsAny<string>())).Returns(value);
+            content.Setup(x => x.GetProperty(alias)).Returns(property.Object);
+        }
+        return content.Object;
+    }
+
+    public Task DisposeAsync()
+    {
+        _stop.Cancel();
+        Factory.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+[CollectionDefinition("Site")]
+public class SiteCollection : ICollectionFixture<SiteFixture>
+{
+}
