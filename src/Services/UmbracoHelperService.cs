@@ -130,7 +130,7 @@ public class UmbracoHelperService {
     if (url.StartsWith("http://") || url.StartsWith("https://")) return url;
     var request = _httpContextAccessor.HttpContext?.Request;
     // Outside a request there is no base URL to add, so the URL is returned unchanged.
-    return request == null ? url : $"{request.GetBaseUrl()}/{url}";
+    return request == null ? url : $"{request.GetBaseUrl()}/{url.TrimStart('/')}";
   }
 
   /// <summary>
@@ -143,7 +143,7 @@ public class UmbracoHelperService {
     if (IsNullOrWhiteSpace(content?.Url)) return null;
     if (content.Url.StartsWith("http://") || content.Url.StartsWith("https://")) return content.Url;
     var request = _httpContextAccessor.HttpContext?.Request;
-    return request == null ? content.Url : $"{request.GetBaseUrl()}/{content.Url}";
+    return request == null ? content.Url : $"{request.GetBaseUrl()}/{content.Url.TrimStart('/')}";
   }
 
   #endregion

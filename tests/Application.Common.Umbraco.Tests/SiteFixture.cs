@@ -10,6 +10,9 @@ using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Models.PublishedContent;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Strings;
+using Umbraco.Cms.Core.IO;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using File = System.IO.File;
 
 namespace Application.Common.Umbraco.Tests;
@@ -28,6 +31,7 @@ public sealed class SiteFixture : IAsyncLifetime
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public IServiceProvider Services => Factory.Services;
+    public Guid HomeKey { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -75,6 +79,7 @@ public sealed class SiteFixture : IAsyncLifetime
             var page = contentService.Create(name, parentId, "page");
             contentService.Save(page);
             contentService.Publish(page, new[] { "*" });
+            if (parentId == -1) HomeKey = page.Key;
             parentId = page.Id;
         }
     }
@@ -108,6 +113,26 @@ public sealed class SiteFixture : IAsyncLifetime
             content.Setup(x => x.GetProperty(alias)).Returns(property.Object);
         }
         return content.Object;
+    }
+
+    /// <summary>
+    /// Saves a 3000x2000 JPEG as an Image media item the way the back office stores an upload.
+    /// </summary>
+    public async Task<(global::Umbraco.Cms.Core.Models.IMedia Media, string Url)> UploadImageAsync(string name)
+    {
+        var fileSystem = Services.GetRequiredService<MediaFileManager>().FileSystem;
+        using var image = new Image<Rgb24>(3000, 2000, new Rgb24(200, 30, 30));
+        using var stream = new MemoryStream();
+        await image.SaveAsJpegAsync(stream);
+        var path = $"{Guid.NewGuid():N}/{name}.jpg";
+        fileSystem.AddFile(path, stream);
+        var mediaService = Services.GetRequiredService<IMediaService>();
+        var media = mediaService.CreateMedia(name, -1, "Image");
+        var url = fileSystem.GetUrl(path);
+        media.SetValue("umbracoFile", $"{{\"src\":\"{url}\"}}");
+        media.SetValue("umbracoExtension", "jpg");
+        mediaService.Save(media);
+        return (media, url);
     }
 
     public Task DisposeAsync()

@@ -42,30 +42,10 @@ public class SiteTests
         Assert.Equal(1, scope.Database.ExecuteScalar<int>("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @0", "_EmailLog"));
     }
 
-    /// <summary>
-    /// Saves a 3000x2000 JPEG as an Image media item the way the back office stores an upload.
-    /// </summary>
-    private async Task<(global::Umbraco.Cms.Core.Models.IMedia Media, string Url)> UploadImageAsync(string name)
-    {
-        var fileSystem = _site.Services.GetRequiredService<MediaFileManager>().FileSystem;
-        using var image = new Image<Rgb24>(3000, 2000, new Rgb24(200, 30, 30));
-        using var stream = new MemoryStream();
-        await image.SaveAsJpegAsync(stream);
-        var path = $"{Guid.NewGuid():N}/{name}.jpg";
-        fileSystem.AddFile(path, stream);
-        var mediaService = _site.Services.GetRequiredService<IMediaService>();
-        var media = mediaService.CreateMedia(name, -1, "Image");
-        var url = fileSystem.GetUrl(path);
-        media.SetValue("umbracoFile", $"{{\"src\":\"{url}\"}}");
-        media.SetValue("umbracoExtension", "jpg");
-        mediaService.Save(media);
-        return (media, url);
-    }
-
     [Fact]
     public async Task UploadedImageLargerThanTheMaximumIsShrunkAndItsPropertiesUpdated()
     {
-        var (media, url) = await UploadImageAsync("upload");
+        var (media, url) = await _site.UploadImageAsync("upload");
         var file = _site.Services.GetRequiredService<MediaFileManager>().FileSystem.GetFullPath(url);
         var info = await Image.IdentifyAsync(file);
         Assert.Equal((2400, 1600), (info.Width, info.Height));
@@ -116,7 +96,7 @@ public class SiteTests
     [Fact]
     public async Task ImageRequestIsServedAsWebPCappedToTheMaximumSize()
     {
-        var (_, url) = await UploadImageAsync("webp");
+        var (_, url) = await _site.UploadImageAsync("webp");
         var (response, info, format) = await GetImageAsync(url + "?width=5000");
         Assert.Equal("image/webp", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal("Webp", format, ignoreCase: true);
@@ -127,7 +107,7 @@ public class SiteTests
     [Fact]
     public async Task ImageConversionKeepsTheFormatWithNoFormatOrWithoutWebPSupportAndCapsHeight()
     {
-        var (_, url) = await UploadImageAsync("noformat");
+        var (_, url) = await _site.UploadImageAsync("noformat");
         var (response, info, format) = await GetImageAsync(url + "?height=3000&noformat");
         Assert.Equal("image/jpeg", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal(("JPEG", 2400), (format, info.Height));
