@@ -83,10 +83,11 @@ public class SiteTests
         Assert.Equal("public, max-age=31536000", response.Headers.CacheControl!.ToString());
     }
 
-    private async Task<(HttpResponseMessage Response, IImageInfo Info, string Format)> GetImageAsync(string url, string accept = "image/webp,*/*")
+    private async Task<(HttpResponseMessage Response, IImageInfo Info, string Format)> GetImageAsync(string url, string accept = "image/webp,*/*", string? referer = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Add("Accept", accept);
+        if (referer != null) request.Headers.Referrer = new Uri(referer);
         var response = await _site.Client.SendAsync(request);
         var bytes = await response.Content.ReadAsByteArrayAsync();
         var info = Image.Identify(bytes, out var format);
@@ -105,7 +106,7 @@ public class SiteTests
     }
 
     [Fact]
-    public async Task ImageConversionKeepsTheFormatWithNoFormatOrWithoutWebPSupportAndCapsHeight()
+    public async Task ImageConversionKeepsTheFormatWithNoFormatWithoutWebPSupportOrFromTheBackOfficeAndCapsHeight()
     {
         var (_, url) = await _site.UploadImageAsync("noformat");
         var (response, info, format) = await GetImageAsync(url + "?height=3000&noformat");
@@ -114,5 +115,7 @@ public class SiteTests
         (response, _, format) = await GetImageAsync(url + "?format=png", "image/png");
         Assert.Equal(("image/png", "PNG"), (response.Content.Headers.ContentType!.MediaType, format));
         Assert.Empty(response.Headers.Vary);
+        (response, info, format) = await GetImageAsync(url + "?width=5000", referer: "http://localhost/umbraco/section/media");
+        Assert.Equal(("image/jpeg", 5000), (response.Content.Headers.ContentType!.MediaType, info.Width));
     }
 }
