@@ -10,7 +10,11 @@ using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Models.PublishedContent;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Strings;
-using Umbraco.Cms.Core.IO;
+using System.Text.Json.Nodes;
+using Umbraco.Cms.Core.Models.ContentEditing;
+using Umbraco.Cms.Core.Models.TemporaryFile;
+using Umbraco.Cms.Core.PropertyEditors;
+using Umbraco.Extensions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using File = System.IO.File;
@@ -116,23 +120,27 @@ public sealed class SiteFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Saves a 3000x2000 JPEG as an Image media item the way the back office stores an upload.
+    /// Uploads a 3000x2000 JPEG as an Image media item through the services that the back
+    /// office's upload calls: a temporary file, then the media editing service.
     /// </summary>
-    public async Task<(global::Umbraco.Cms.Core.Models.IMedia Media, string Url)> UploadImageAsync(string name)
+    public async Task<(IMedia Media, string Url)> UploadImageAsync(string name)
     {
-        var fileSystem = Services.GetRequiredService<MediaFileManager>().FileSystem;
         using var image = new Image<Rgb24>(3000, 2000, new Rgb24(200, 30, 30));
-        using var stream = new MemoryStream();
-        await image.SaveAsJpegAsync(stream);
-        var path = $"{Guid.NewGuid():N}/{name}.jpg";
-        fileSystem.AddFile(path, stream);
-        var mediaService = Services.GetRequiredService<IMediaService>();
-        var media = mediaService.CreateMedia(name, -1, "Image");
-        var url = fileSystem.GetUrl(path);
-        media.SetValue("umbracoFile", $"{{\"src\":\"{url}\"}}");
-        media.SetValue("umbracoExtension", "jpg");
-        mediaService.Save(media);
-        return (media, url);
+        var bytes = new MemoryStream();
+        await image.SaveAsJpegAsync(bytes);
+        var fileKey = Guid.NewGuid();
+        await Services.GetRequiredService<ITemporaryFileService>().CreateAsync(new CreateTemporaryFileModel
+        {
+            Key = fileKey, FileName = name + ".jpg", OpenReadStream = () => new MemoryStream(bytes.ToArray())
+        });
+        var created = await Services.GetRequiredService<IMediaEditingService>().CreateAsync(new MediaCreateModel
+        {
+            ContentTypeKey = Services.GetRequiredService<IMediaTypeService>().Get("Image")!.Key,
+            Variants = new[] { new VariantModel { Name = name } },
+            Properties = new[] { new PropertyValueModel { Alias = "umbracoFile", Value = new JsonObject { ["temporaryFileId"] = fileKey } } }
+        }, Constants.Security.SuperUserKey);
+        var media = created.Result.Content!;
+        return (media, media.GetUrl("umbracoFile", Services.GetRequiredService<MediaUrlGeneratorCollection>())!);
     }
 
     public Task DisposeAsync()
