@@ -13,8 +13,6 @@ public class CommandCollection
 {
     private readonly List<KeyValuePair<string, string?>> _commands = new();
 
-    public IReadOnlyList<KeyValuePair<string, string?>> Items => _commands;
-
     public void Add(string key, string? value) => _commands.Add(new(key, value));
 
     public void Insert(int index, string key, string? value) => _commands.Insert(index, new(key, value));

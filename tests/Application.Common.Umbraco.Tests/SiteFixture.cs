@@ -147,6 +147,7 @@ public sealed class SiteFixture : IAsyncLifetime
     {
         _stop.Cancel();
         Factory.Dispose();
+        Directory.Delete(Root, recursive: true);
         return Task.CompletedTask;
     }
 }
