@@ -111,7 +111,7 @@ public class UmbracoHelperService {
     extra += _imageProcessorSettings.Options + options;
 
     // Get URL
-    return image.GetCropUrl(width, height, "umbracoFile", furtherOptions: extra);
+    return image.GetCropUrl(width, height, "umbracoFile", imageCropMode: cropMode, furtherOptions: extra);
   }
 
   #endregion

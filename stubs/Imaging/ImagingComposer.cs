@@ -1,6 +1,7 @@
 // Stand-in for the composer of Umbraco.Cms.Imaging.ImageSharp: puts ImagingMiddleware into
 // Umbraco's pipeline before static files and QueryStringImageUrlGenerator in place of Umbraco's
-// NoopImageUrlGenerator, so that a site needs no code of its own for either.
+// NoopImageUrlGenerator, so that a site needs no code of its own for either; and
+// ImageDimensionExtractor in place of NoopImageDimensionExtractor.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp.Web.Middleware;
@@ -19,6 +20,7 @@ public class ImagingComposer : IComposer
     {
         builder.Services.AddSingleton<ImageFileProvider>();
         builder.Services.AddUnique<IImageUrlGenerator, QueryStringImageUrlGenerator>();
+        builder.Services.AddUnique<IImageDimensionExtractor, ImageDimensionExtractor>();
         builder.Services.Configure<UmbracoPipelineOptions>(options =>
             options.AddFilter(new UmbracoPipelineFilter(nameof(ImagingComposer))
             {

@@ -1,6 +1,7 @@
 // Stand-in for the middleware of SixLabors.ImageSharp.Web (a paid package for larger companies):
 // turns the query string of an image request into commands, lets the site's hook change them,
-// then resizes and converts the image with SixLabors.ImageSharp 2.1.13.
+// then resizes (in the mode that rmode names) and converts the image with SixLabors.ImageSharp
+// 2.1.13.
 using System.Globalization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
@@ -30,6 +31,7 @@ public class ImagingMiddleware
     private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp" };
     private const string Format = "format";
     private const string Quality = "quality";
+    private const string Mode = "rmode";
 
     private readonly RequestDelegate _next;
     private readonly ImageSharpMiddlewareOptions _options;
@@ -82,8 +84,10 @@ public class ImagingMiddleware
         using var disposeImage = image;
         if (width > 0 || height > 0)
         {
-            // A missing side is 0, which keeps the proportions of the other.
-            image.Mutate(x => x.Resize(new ResizeOptions { Size = new Size(Math.Max(width, 0), Math.Max(height, 0)), Mode = ResizeMode.Max }));
+            // A missing side is 0, which keeps the proportions of the other. The mode is rmode's
+            // ResizeMode by name; without one (or with an unknown one) it is Crop, around the centre.
+            var mode = parser.ParseValue<ResizeMode>(commands.GetValueOrDefault(Mode), culture);
+            image.Mutate(x => x.Resize(new ResizeOptions { Size = new Size(Math.Max(width, 0), Math.Max(height, 0)), Mode = mode }));
         }
 
         var quality = parser.ParseValue<int>(commands.GetValueOrDefault(Quality), culture);

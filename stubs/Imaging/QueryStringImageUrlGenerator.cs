@@ -1,5 +1,5 @@
-// Stand-in for the image URL generator of Umbraco.Cms.Imaging.ImageSharp: writes the resize and
-// format options of a crop URL into its query string, for ImagingMiddleware to apply.
+// Stand-in for the image URL generator of Umbraco.Cms.Imaging.ImageSharp: writes the resize, crop
+// mode and format options of a crop URL into its query string, for ImagingMiddleware to apply.
 using Umbraco.Cms.Core.Media;
 using Umbraco.Cms.Core.Models;
 
@@ -16,6 +16,7 @@ public class QueryStringImageUrlGenerator : IImageUrlGenerator
         var query = new List<string>();
         if (options.Width.HasValue) query.Add($"width={options.Width}");
         if (options.Height.HasValue) query.Add($"height={options.Height}");
+        if (options.ImageCropMode.HasValue) query.Add($"rmode={options.ImageCropMode.ToString()!.ToLowerInvariant()}");
         if (options.Quality.HasValue) query.Add($"quality={options.Quality}");
         if (!string.IsNullOrWhiteSpace(options.Format)) query.Add($"format={options.Format}");
         if (!string.IsNullOrWhiteSpace(options.FurtherOptions)) query.Add(options.FurtherOptions.TrimStart('&', '?'));

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Moq;
+using SixLabors.ImageSharp;
 using Umbraco.Cms.Core.Cache;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.PublishedCache;
@@ -103,11 +104,24 @@ public class ServiceTests
         Assert.False(helper.InPreviewMode());
         Assert.Equal("", helper.JsCssSuffix);
 
-        var (media, url) = await _site.UploadImageAsync("crop");
+        var (media, url) = await _site.UploadImageAsync("crop", 1200, 800);
+        Assert.Equal((1200, 800), (media.GetValue<int>("umbracoWidth"), media.GetValue<int>("umbracoHeight")));
         using var context = Get<IUmbracoContextFactory>().EnsureUmbracoContext();
         var image = (await Get<IPublishedMediaCache>().GetByIdAsync(media.Key))!;
-        Assert.Equal($"{url}?width=800&height=400&quality=80", helper.GetCropUrl(image, width: 800, heightRatio: 0.5m));
-        Assert.Equal($"{url}?width=300&format=png&quality=50", helper.GetCropUrl(image, width: 300, quality: 50, format: ImageFormat.Png));
+        async Task<(int, int)> SizeAsync(string cropUrl)
+        {
+            var info = Image.Identify(await _site.Client.GetByteArrayAsync(cropUrl));
+            return (info.Width, info.Height);
+        }
+        var cropUrl = helper.GetCropUrl(image, width: 800, heightRatio: 0.5m);
+        Assert.Equal($"{url}?width=800&height=400&quality=80", cropUrl);
+        Assert.Equal((800, 400), await SizeAsync(cropUrl));
+        cropUrl = helper.GetCropUrl(image, width: 800, heightRatio: 0.5m, cropMode: ImageCropMode.Max);
+        Assert.Equal($"{url}?width=800&height=400&rmode=max&quality=80", cropUrl);
+        Assert.Equal((600, 400), await SizeAsync(cropUrl));
+        cropUrl = helper.GetCropUrl(image, width: 300, quality: 50, format: ImageFormat.Png);
+        Assert.Equal($"{url}?width=300&format=png&quality=50", cropUrl);
+        Assert.Equal((300, 200), await SizeAsync(cropUrl));
 
         var home = (await Get<IPublishedContentCache>().GetByIdAsync(_site.HomeKey))!;
         Assert.Equal("https://site.test/", helper.FullUrl(home));

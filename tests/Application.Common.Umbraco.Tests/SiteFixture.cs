@@ -120,12 +120,12 @@ public sealed class SiteFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Uploads a 3000x2000 JPEG as an Image media item through the services that the back
-    /// office's upload calls: a temporary file, then the media editing service.
+    /// Uploads a JPEG (3000x2000 unless given) as an Image media item through the services that
+    /// the back office's upload calls: a temporary file, then the media editing service.
     /// </summary>
-    public async Task<(IMedia Media, string Url)> UploadImageAsync(string name)
+    public async Task<(IMedia Media, string Url)> UploadImageAsync(string name, int width = 3000, int height = 2000)
     {
-        using var image = new Image<Rgb24>(3000, 2000, new Rgb24(200, 30, 30));
+        using var image = new Image<Rgb24>(width, height, new Rgb24(200, 30, 30));
         var bytes = new MemoryStream();
         await image.SaveAsJpegAsync(bytes);
         var fileKey = Guid.NewGuid();
