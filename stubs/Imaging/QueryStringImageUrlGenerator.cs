@@ -16,7 +16,7 @@ public class QueryStringImageUrlGenerator : IImageUrlGenerator
         var query = new List<string>();
         if (options.Width.HasValue) query.Add($"width={options.Width}");
         if (options.Height.HasValue) query.Add($"height={options.Height}");
-        if (options.ImageCropMode.HasValue) query.Add($"rmode={options.ImageCropMode.ToString()!.ToLowerInvariant()}");
+        if (options.ImageCropMode.HasValue) query.Add($"rmode={options.ImageCropMode.Value.ToString().ToLowerInvariant()}");
         if (options.Quality.HasValue) query.Add($"quality={options.Quality}");
         if (!string.IsNullOrWhiteSpace(options.Format)) query.Add($"format={options.Format}");
         if (!string.IsNullOrWhiteSpace(options.FurtherOptions)) query.Add(options.FurtherOptions.TrimStart('&', '?'));
