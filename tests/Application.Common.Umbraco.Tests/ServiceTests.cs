@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Moq;
-using SixLabors.ImageSharp;
 using Umbraco.Cms.Core.Cache;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.PublishedCache;
@@ -110,7 +109,7 @@ public class ServiceTests
         var image = (await Get<IPublishedMediaCache>().GetByIdAsync(media.Key))!;
         async Task<(int, int)> SizeAsync(string cropUrl)
         {
-            var info = Image.Identify(await _site.Client.GetByteArrayAsync(cropUrl));
+            var (_, info, _) = await _site.GetImageAsync(cropUrl);
             return (info.Width, info.Height);
         }
         var cropUrl = helper.GetCropUrl(image, width: 800, heightRatio: 0.5m);

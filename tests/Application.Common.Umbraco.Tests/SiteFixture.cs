@@ -143,6 +143,20 @@ public sealed class SiteFixture : IAsyncLifetime
         return (media, media.GetUrl("umbracoFile", Services.GetRequiredService<MediaUrlGeneratorCollection>())!);
     }
 
+    /// <summary>
+    /// Requests an image from the site and identifies the one that comes back.
+    /// </summary>
+    public async Task<(HttpResponseMessage Response, IImageInfo Info, string Format)> GetImageAsync(string url, string accept = "image/webp,*/*", string? referer = null)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Add("Accept", accept);
+        if (referer != null) request.Headers.Referrer = new Uri(referer);
+        var response = await Client.SendAsync(request);
+        var bytes = await response.Content.ReadAsByteArrayAsync();
+        var info = Image.Identify(bytes, out var format);
+        return (response, info, format.Name);
+    }
+
     public Task DisposeAsync()
     {
         _stop.Cancel();

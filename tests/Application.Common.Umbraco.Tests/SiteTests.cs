@@ -83,22 +83,11 @@ public class SiteTests
         Assert.Equal("public, max-age=31536000", response.Headers.CacheControl!.ToString());
     }
 
-    private async Task<(HttpResponseMessage Response, IImageInfo Info, string Format)> GetImageAsync(string url, string accept = "image/webp,*/*", string? referer = null)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Add("Accept", accept);
-        if (referer != null) request.Headers.Referrer = new Uri(referer);
-        var response = await _site.Client.SendAsync(request);
-        var bytes = await response.Content.ReadAsByteArrayAsync();
-        var info = Image.Identify(bytes, out var format);
-        return (response, info, format.Name);
-    }
-
     [Fact]
     public async Task ImageRequestIsServedAsWebPCappedToTheMaximumSize()
     {
         var (_, url) = await _site.UploadImageAsync("webp");
-        var (response, info, format) = await GetImageAsync(url + "?width=5000");
+        var (response, info, format) = await _site.GetImageAsync(url + "?width=5000");
         Assert.Equal("image/webp", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal("Webp", format, ignoreCase: true);
         Assert.Equal(2400, info.Width);
@@ -109,13 +98,13 @@ public class SiteTests
     public async Task ImageConversionKeepsTheFormatWithNoFormatWithoutWebPSupportOrFromTheBackOfficeAndCapsHeight()
     {
         var (_, url) = await _site.UploadImageAsync("noformat");
-        var (response, info, format) = await GetImageAsync(url + "?height=3000&noformat");
+        var (response, info, format) = await _site.GetImageAsync(url + "?height=3000&noformat");
         Assert.Equal("image/jpeg", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal(("JPEG", 2400), (format, info.Height));
-        (response, _, format) = await GetImageAsync(url + "?format=png", "image/png");
+        (response, _, format) = await _site.GetImageAsync(url + "?format=png", "image/png");
         Assert.Equal(("image/png", "PNG"), (response.Content.Headers.ContentType!.MediaType, format));
         Assert.Empty(response.Headers.Vary);
-        (response, info, format) = await GetImageAsync(url + "?width=5000", referer: "http://localhost/umbraco/section/media");
+        (response, info, format) = await _site.GetImageAsync(url + "?width=5000", referer: "http://localhost/umbraco/section/media");
         Assert.Equal(("image/jpeg", 5000), (response.Content.Headers.ContentType!.MediaType, info.Width));
     }
 }
