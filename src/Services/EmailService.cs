@@ -360,8 +360,9 @@ namespace Application.Common.Umbraco.Services
                     var options = ConvertToMailKitSecureSocketOptions(_globalSettings.Smtp.SecureSocketOptions);
                     
                     await client.ConnectAsync(_globalSettings.Smtp.Host, _globalSettings.Smtp.Port, options);
-                    // Authentication always runs, even when no username is configured.
-                    await client.AuthenticateAsync(_globalSettings.Smtp.Username, _globalSettings.Smtp.Password);
+                    // Authentication runs only when a username is configured, as a local relay takes none.
+                    if (!string.IsNullOrEmpty(_globalSettings.Smtp.Username))
+                        await client.AuthenticateAsync(_globalSettings.Smtp.Username, _globalSettings.Smtp.Password);
                     await client.SendAsync(message);
                     await client.DisconnectAsync(true);
                 }

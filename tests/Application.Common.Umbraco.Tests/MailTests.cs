@@ -1,7 +1,9 @@
 using Application.Common.Models;
 using Application.Common.Umbraco.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using MimeKit;
+using Umbraco.Cms.Core.Configuration.Models;
 using Umbraco.Cms.Infrastructure.Scoping;
 
 namespace Application.Common.Umbraco.Tests;
@@ -57,6 +59,18 @@ public class MailTests
         Assert.Equal(new[] { "from a file", "from a stream", "from a part" },
             message.Attachments.OfType<MimePart>().Select(p => new StreamReader(p.Content.Open()).ReadToEnd()));
         Assert.Equal(1, LogRows("Report"));
+    }
+
+    [Fact]
+    public async Task SendEmailThroughAServerWithoutCredentialsSkipsAuthentication()
+    {
+        var smtp = _site.Services.GetRequiredService<IOptions<GlobalSettings>>().Value.Smtp!;
+        var settings = new GlobalSettings { Smtp = new SmtpSettings { From = smtp.From, Host = smtp.Host, Port = smtp.Port, SecureSocketOptions = smtp.SecureSocketOptions } };
+        var email = ActivatorUtilities.CreateInstance<EmailService>(_site.Services, Options.Create(settings));
+
+        var sent = await SentAsync(() => email.SendEmailAsync(null, null, "ann@example.test", "Relay", "<p>Hi</p>"));
+
+        Assert.Equal("Relay", Assert.Single(sent).Subject);
     }
 
     [Fact]
