@@ -302,12 +302,18 @@ namespace Application.Common.Umbraco.Services
             message.Body = builder.ToMessageBody();
 
             // With no valid recipient, nothing is logged or sent and no exception is thrown.
-            // Opened files are still released.
+            // Opened files are still released, and the caller's MIME parts are taken out of the
+            // message so that disposing it leaves them to the caller.
             if (!message.To.Any())
             {
                 foreach (var stream in streamsToDispose)
                 {
                     await stream.DisposeAsync();
+                }
+
+                foreach (var mimePartSource in attachments?.Values.OfType<MimePartSource>() ?? Array.Empty<MimePartSource>())
+                {
+                    ((Multipart)message.Body).Remove(mimePartSource.MimePart);
                 }
 
                 return;
@@ -374,10 +380,17 @@ namespace Application.Common.Umbraco.Services
             }
             finally
             {
-                // Opened attachment files are released whether the send succeeds or fails.
+                // Opened attachment files are released whether the send succeeds or fails, and the
+                // caller's MIME parts are taken out of the message, so that the next workflow can
+                // send them again.
                 foreach (var stream in streamsToDispose)
                 {
                     await stream.DisposeAsync();
+                }
+
+                foreach (var mimePartSource in attachments?.Values.OfType<MimePartSource>() ?? Array.Empty<MimePartSource>())
+                {
+                    ((Multipart)message.Body).Remove(mimePartSource.MimePart);
                 }
             }
         }

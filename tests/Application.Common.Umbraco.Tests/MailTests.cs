@@ -138,7 +138,14 @@ public class MailTests
         };
         var variables = new Dictionary<string, string> { ["Site"] = "website@example.test", ["Email"] = "ann@example.test", ["Name"] = "Ann" };
 
-        var sent = await SentAsync(() => Email.ProcessEmailWorkflowsAsync(variables, workflows, useDefaultTemplate: true));
+        var part = new MimePart("text", "plain") { Content = new MimeContent(new MemoryStream("from a part"u8.ToArray())), FileName = "part.txt" };
+        var attachments = new Dictionary<string, MailAttachmentSource>
+        {
+            ["stream.txt"] = new StreamSource { Stream = new MemoryStream("from a stream"u8.ToArray()) },
+            ["part"] = new MimePartSource { MimePart = part }
+        };
+
+        var sent = await SentAsync(() => Email.ProcessEmailWorkflowsAsync(variables, workflows, attachments: attachments, useDefaultTemplate: true));
 
         Assert.Equal(2, sent.Count);
         Assert.Equal(("ann@example.test", "Thanks Ann"), (sent[0].To.Mailboxes.Single().Address, sent[0].Subject));
@@ -146,6 +153,8 @@ public class MailTests
         Assert.Contains("<p>We got it, Ann.</p>", sent[0].HtmlBody);
         Assert.Equal(("office@example.test", "Form"), (sent[1].To.Mailboxes.Single().Address, sent[1].From.Mailboxes.Single().Name));
         Assert.Contains("<p>ann@example.test</p>", sent[1].HtmlBody);
+        Assert.All(sent, m => Assert.Equal(new[] { "from a stream", "from a part" },
+            m.Attachments.OfType<MimePart>().Select(p => new StreamReader(p.Content.Open()).ReadToEnd())));
         await Assert.ThrowsAsync<ArgumentNullException>(() => Email.ProcessEmailWorkflowsAsync(variables,
             new[] { new EmailWorkflowFields { To = "ann@example.test", Subject = "S", Body = "B" } }));
     }

@@ -370,8 +370,14 @@ public class EmailService
         }
         finally
         {
-            // Disposing the message also disposes its attachments, including streams and
-            // Attachment objects the caller handed in.
+            // Streams and Attachment objects the caller handed in are taken out first, so that
+            // disposing the message closes only the files opened here and the next workflow can
+            // send them again.
+            foreach (var attachment in message.Attachments.Where(a => attachments?.ContainsValue(a) == true || attachments?.ContainsValue(a.ContentStream) == true).ToList())
+            {
+                message.Attachments.Remove(attachment);
+            }
+
             message?.Dispose();
         }
     }
