@@ -88,7 +88,7 @@ public class CacheService
 
     public virtual void ClearCacheByKey(string key)
     {
-        _runtimeCache.ClearByKey(key);
+        _runtimeCache.Clear(key);
         if(_webHostEnvironment.IsProduction())
             _logger.LogInformation("Cleared runtime cache for key '{Key}'", key);
     }

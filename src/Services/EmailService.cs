@@ -426,7 +426,7 @@ namespace Application.Common.Umbraco.Services
         {
             foreach (var propertyInfo in model.GetType().GetProperties())
             {
-                if (typeof(IFormFile).IsAssignableFrom(propertyInfo.PropertyType) || propertyInfo.PropertyType == typeof(Stream))
+                if (typeof(IFormFile).IsAssignableFrom(propertyInfo.PropertyType) || typeof(Stream).IsAssignableFrom(propertyInfo.PropertyType))
                 {
                     propertyInfo.SetValue(model, null);
                 }

@@ -164,8 +164,8 @@ namespace Application.Common.Extensions
             var width = content.GetWidth();
             var height = content.GetHeight();
 
-            // A zero width throws on division here, because only null is checked.
-            if (width.HasValue && height.HasValue)
+            // A zero width gives no ratio, as there is none to divide by.
+            if (width.HasValue && height.HasValue && width.Value != 0)
             {
                 // Height over width, kept to six decimals; a 1920x1080 image gives 0.5625.
                 heightRatio = Math.Round((decimal)height.Value / (decimal)width.Value, 6, MidpointRounding.AwayFromZero);

@@ -412,7 +412,7 @@ public class EmailService
             // Upload and stream properties are set to null on the caller's own object, not on a
             // copy, so the model loses these values after logging. Read-only properties of those
             // types would make SetValue throw.
-            if (typeof(IFormFile).IsAssignableFrom(property.PropertyType) || property.PropertyType == typeof(Stream))
+            if (typeof(IFormFile).IsAssignableFrom(property.PropertyType) || typeof(Stream).IsAssignableFrom(property.PropertyType))
             {
                 property.SetValue(model, null);
             }
