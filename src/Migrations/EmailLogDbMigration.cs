@@ -38,14 +38,14 @@ public class EmailLogDbMigration : INotificationHandler<UmbracoApplicationStarti
     if (_runtimeState.Level < RuntimeLevel.Run) return;
 
     // The plan name keys the stored migration state, so renaming it would run every step again.
-    var executioner = new MigrationPlan("EmailLogDb");
+    var migrationPlan = new MigrationPlan("EmailLogDb");
 
     // Step name is the saved state; renaming EmailLogCreateTable makes installed sites run this
     // step again.
-    executioner.From(string.Empty)
+    migrationPlan.From(string.Empty)
         .To<EmailLogCreateTable>(nameof(EmailLogCreateTable));
 
-    var upgrader = new Upgrader(executioner);
+    var upgrader = new Upgrader(migrationPlan);
     // Runs only steps after the last recorded state, so the table is created once per database.
     upgrader.ExecuteAsync(_migrationPlanExecutor, _scopeProvider, _keyValueService).GetAwaiter().GetResult();
   }

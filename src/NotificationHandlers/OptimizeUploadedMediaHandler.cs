@@ -54,9 +54,9 @@ public class OptimizeUploadedMediaHandler : INotificationHandler<MediaSavingNoti
         // The file property holds cropper JSON; only its Src path is used to locate the file.
         var imageUrl = JsonConvert.DeserializeObject<ImageCropperValue>(value)?.Src;
         if (imageUrl == null) continue;
-        var backOfficePath = _mediaFileManager.FileSystem.GetFullPath(imageUrl);
+        var fullPath = _mediaFileManager.FileSystem.GetFullPath(imageUrl);
 
-        using var image = Image.Load(backOfficePath);
+        using var image = Image.Load(fullPath);
         var width = image.Width;
         var height = image.Height;
         // Both sides must be within the limit to skip; e.g. 3000x1000 with max 2400 is still
@@ -71,12 +71,12 @@ public class OptimizeUploadedMediaHandler : INotificationHandler<MediaSavingNoti
 
         image.Mutate(x => x.Resize(resizeOptions));
         // Overwrites the original file in place; the original resolution is not kept.
-        image.Save(backOfficePath);
+        image.Save(fullPath);
         
         // Set properties
         media.SetValue("umbracoWidth", image.Width);
         media.SetValue("umbracoHeight", image.Height);
-        media.SetValue("umbracoBytes", new FileInfo(backOfficePath).Length);
+        media.SetValue("umbracoBytes", new FileInfo(fullPath).Length);
       } catch (Exception e) {
         // A failure on one item is logged and the loop moves on to the remaining media.
         _logger.LogError(e, "Failed to automatically resize image '{MediaName}' ({MediaId})",

@@ -49,10 +49,10 @@ public class CacheService
         {
             // Umbraco no longer has runtime minification with its own version, so the entry
             // assembly name stands in.
-            var version = _entryAssemblyMetadata.Name;
+            var assemblyName = _entryAssemblyMetadata.Name;
             var semanticVersion = _umbracoVersion.SemanticVersion.ToString();
             var informationalVersion = _entryAssemblyMetadata.InformationalVersion;
-            return $"{version}_{semanticVersion}_{informationalVersion}".GenerateHash();
+            return $"{assemblyName}_{semanticVersion}_{informationalVersion}".GenerateHash();
         })!;
 
     /// <summary>

@@ -45,9 +45,9 @@ namespace Application.Common.Umbraco.TagHelpers
         [HtmlAttributeName("aria-label")]
         public string AriaLabel { get; set; } = "";
 
-        public SvgIconTagHelper(CacheService CacheService)
+        public SvgIconTagHelper(CacheService cacheService)
         {
-            _cacheService = CacheService;
+            _cacheService = cacheService;
         }
 
         private readonly CacheService _cacheService;

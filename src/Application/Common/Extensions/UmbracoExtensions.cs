@@ -46,11 +46,11 @@ namespace Application.Common.Extensions
 
             // For a MediaWithCrops the dimensions live on the wrapped media item, not on the
             // wrapper.
-            if (content is MediaWithCrops iMediaWithCrop)
+            if (content is MediaWithCrops mediaWithCrops)
             {
-                if (iMediaWithCrop.Content.HasValue(Constants.Conventions.Media.Width))
+                if (mediaWithCrops.Content.HasValue(Constants.Conventions.Media.Width))
                 {
-                    width = iMediaWithCrop.Content.Value<int>(Constants.Conventions.Media.Width);
+                    width = mediaWithCrops.Content.Value<int>(Constants.Conventions.Media.Width);
                 }
             }
             else
@@ -72,11 +72,11 @@ namespace Application.Common.Extensions
         {
             int? height = null;
 
-            if (content is MediaWithCrops iMediaWithCrop)
+            if (content is MediaWithCrops mediaWithCrops)
             {
-                if (iMediaWithCrop.Content.HasValue(Constants.Conventions.Media.Height))
+                if (mediaWithCrops.Content.HasValue(Constants.Conventions.Media.Height))
                 {
-                    height = iMediaWithCrop.Content.Value<int>(Constants.Conventions.Media.Height);
+                    height = mediaWithCrops.Content.Value<int>(Constants.Conventions.Media.Height);
                 }
             }
             else

@@ -264,12 +264,12 @@ public class EmailService
                     {
                         // A string value is treated as a file path, and the dictionary key becomes
                         // the attachment's display name.
-                        var attachment2 = new Attachment(s, "application/octet-stream")
+                        var fileAttachment = new Attachment(s, "application/octet-stream")
                         {
                             Name = attachment.Key
                         };
 
-                        message.Attachments.Add(attachment2);
+                        message.Attachments.Add(fileAttachment);
                     }
                     else if (attachment.Value is Stream stream)
                     {
@@ -421,16 +421,16 @@ public class EmailService
         return model;
     }
 
-    private void ReplacePlaceholders(EmailWorkflowFields workflow, Dictionary<string, string> phData)
+    private void ReplacePlaceholders(EmailWorkflowFields workflow, Dictionary<string, string> messageVariables)
     {
-        workflow.Subject = MailUtils.ReplacePlaceholders(workflow.Subject, phData, false);
-        workflow.Body = MailUtils.ReplacePlaceholders(workflow.Body, phData, false);
-        workflow.To = MailUtils.ReplacePlaceholders(workflow.To, phData, false);
-        workflow.ReplyTo = MailUtils.ReplacePlaceholders(workflow.ReplyTo, phData, false);
-        workflow.Cc = MailUtils.ReplacePlaceholders(workflow.Cc, phData, false);
-        workflow.Bcc = MailUtils.ReplacePlaceholders(workflow.Bcc, phData, false);
-        workflow.From = MailUtils.ReplacePlaceholders(workflow.From, phData, false);
-        workflow.FromName = MailUtils.ReplacePlaceholders(workflow.FromName, phData, false);
+        workflow.Subject = MailUtils.ReplacePlaceholders(workflow.Subject, messageVariables, false);
+        workflow.Body = MailUtils.ReplacePlaceholders(workflow.Body, messageVariables, false);
+        workflow.To = MailUtils.ReplacePlaceholders(workflow.To, messageVariables, false);
+        workflow.ReplyTo = MailUtils.ReplacePlaceholders(workflow.ReplyTo, messageVariables, false);
+        workflow.Cc = MailUtils.ReplacePlaceholders(workflow.Cc, messageVariables, false);
+        workflow.Bcc = MailUtils.ReplacePlaceholders(workflow.Bcc, messageVariables, false);
+        workflow.From = MailUtils.ReplacePlaceholders(workflow.From, messageVariables, false);
+        workflow.FromName = MailUtils.ReplacePlaceholders(workflow.FromName, messageVariables, false);
     }
 
     /// <summary>
