@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Umbraco.Cms.Web.Common.Controllers;
 using Umbraco.Cms.Web.Website.ActionResults;
 using Umbraco.Cms.Web.Website.Controllers;
-using Application.Common.Umbraco;
 using Application.Common.Umbraco.Extensions;
 
 namespace Application.Common.Umbraco

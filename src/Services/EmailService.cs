@@ -95,7 +95,7 @@ namespace Application.Common.Umbraco.Services
 
                 if (string.IsNullOrWhiteSpace(body))
                 {
-                    throw new Exception($"Email body can't be empty");
+                    throw new Exception("Email body can't be empty");
                 }
 
                 var html = new StringBuilder(body);
@@ -128,7 +128,7 @@ namespace Application.Common.Umbraco.Services
             
             if (string.IsNullOrWhiteSpace(mailTemplate))
             {
-                throw new Exception($"Email body can't be empty");
+                throw new Exception("Email body can't be empty");
             }
 
             // Variables are filled before subject and body are inserted, so placeholders inside

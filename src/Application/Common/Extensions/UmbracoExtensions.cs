@@ -98,7 +98,7 @@ namespace Application.Common.Extensions
         {
             if (relativeToWidth <= 0)
             {
-                throw new InvalidOperationException($"Width has to be larger than zero");
+                throw new InvalidOperationException("Width has to be larger than zero");
             }
 
             // Get height ratio of image
@@ -122,7 +122,7 @@ namespace Application.Common.Extensions
         {
             if (heightRatio <= 0M)
             {
-                throw new InvalidOperationException($"Height ratio has to be larger than zero");
+                throw new InvalidOperationException("Height ratio has to be larger than zero");
             }
 
             // Get width, the current width of the image is taken as default width.
@@ -145,12 +145,12 @@ namespace Application.Common.Extensions
         {
             if (relativeToWidth <= 0)
             {
-                throw new InvalidOperationException($"Width has to be larger than zero");
+                throw new InvalidOperationException("Width has to be larger than zero");
             }
 
             if (heightRatio <= 0M)
             {
-                throw new InvalidOperationException($"Height ratio has to be larger than zero");
+                throw new InvalidOperationException("Height ratio has to be larger than zero");
             }
             
             // Needs no image data; example: 1200 wide at ratio 0.75 gives 900.
@@ -168,7 +168,7 @@ namespace Application.Common.Extensions
             if (width.HasValue && height.HasValue && width.Value != 0)
             {
                 // Height over width, kept to six decimals; a 1920x1080 image gives 0.5625.
-                heightRatio = Math.Round((decimal)height.Value / (decimal)width.Value, 6, MidpointRounding.AwayFromZero);
+                heightRatio = Math.Round((decimal)height.Value / width.Value, 6, MidpointRounding.AwayFromZero);
             }
 
             return heightRatio;
@@ -225,7 +225,7 @@ namespace Application.Common.Extensions
         public static string AspectRatioCss(this MediaWithCrops media, int width, int height)
         {
             // A zero height throws on this division, and the media argument is not read.
-            var aspectRatio = (decimal)width / (decimal)height;
+            var aspectRatio = (decimal)width / height;
 
             return "aspect-ratio: " + Math.Round(aspectRatio, 4, MidpointRounding.AwayFromZero).ToHtmlString("F5") + ";";
         }

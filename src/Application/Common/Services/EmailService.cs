@@ -296,7 +296,7 @@ public class EmailService
                     htmlBuilder += "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">";
                     htmlBuilder += "<html xmlns=\"http://www.w3.org/1999/xhtml\">";
                     htmlBuilder += "<head>";
-                    htmlBuilder += $"<meta name=\"viewport\" content=\"width=device-width, initial-scale=1.0\" />";
+                    htmlBuilder += "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1.0\" />";
                     htmlBuilder += "<meta http-equiv=\"Content-Type\" content=\"text/html; charset=UTF-8\" />";
                     htmlBuilder += "<title>" + HttpUtility.HtmlEncode(subject) + "</title>";
                     htmlBuilder += "<style type=\"text/css\"></style>";
@@ -328,8 +328,6 @@ public class EmailService
                         // insert throws, the scope is disposed without completing it.
                         using (var scope = _scopeProvider.CreateScope(autoComplete: false))
                         {
-                            var db = scope.Database;
-
                             var emailLog = new EmailLog()
                             {
                                 Type = emailType,
@@ -343,7 +341,7 @@ public class EmailService
                                 Message = formModel != null ? SerializeModelToJson(formModel) : body,
                             };
 
-                            await db.InsertAsync(emailLog);
+                            await scope.Database.InsertAsync(emailLog);
 
                             scope.Complete();
                         }
