@@ -20,11 +20,11 @@ public class PackageComposer : IComposer
     {
         // Each settings class is bound to its own section under "Application", and values are read
         // from configuration when the options are first resolved.
-        builder.Services.Configure<ImageProcessorSettings>(builder.Config.GetSection("Application:ImageProcessor"));
-        builder.Services.Configure<MailSettings>(builder.Config.GetSection("Application:Mail"));
-        builder.Services.Configure<EncryptionSettings>(builder.Config.GetSection("Application:Encryption"));
-        builder.Services.Configure<CacheSettings>(builder.Config.GetSection("Application:Cache"));
-        builder.Services.Configure<MailChimpSettings>(builder.Config.GetSection("Application:MailChimp"));
+        builder.Services.Configure<ImageProcessorSettings>(builder.Config.GetSection(ImageProcessorSettings.ConfigurationKey));
+        builder.Services.Configure<MailSettings>(builder.Config.GetSection(MailSettings.ConfigurationKey));
+        builder.Services.Configure<EncryptionSettings>(builder.Config.GetSection(EncryptionSettings.ConfigurationKey));
+        builder.Services.Configure<CacheSettings>(builder.Config.GetSection(CacheSettings.ConfigurationKey));
+        builder.Services.Configure<MailChimpSettings>(builder.Config.GetSection(MailChimpSettings.ConfigurationKey));
 
         // Singletons are shared for the whole application lifetime, so anything they depend on
         // must not be request-scoped.

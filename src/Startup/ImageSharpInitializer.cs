@@ -1,3 +1,4 @@
+using Application.Common.Umbraco.Models.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,7 +19,7 @@ namespace Application.Common.Umbraco.Startup
         /// </summary>
         public static void AddImageSharpAutoConversion(this IServiceCollection services, IConfiguration config)
         {
-            var imageProcessorSettings = config.GetSection("Application:ImageProcessor");
+            var imageProcessorSettings = config.GetSection(ImageProcessorSettings.ConfigurationKey);
 
             services.Configure<ImageSharpMiddlewareOptions>(options =>
             {

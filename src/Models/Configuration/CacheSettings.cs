@@ -4,10 +4,10 @@ namespace Application.Common.Umbraco.Models.Configuration;
 /// Cache settings.
 /// </summary>
 public class CacheSettings {
+  public const string ConfigurationKey = "Application:Cache";
   /// <summary>
   /// Zero or a negative duration turns caching off through IsEnabled.
   /// </summary>
-  public const string ConfigurationKey = "Application:Cache";
   public int DurationInSeconds { get; set; } = 60;
   public bool IsEnabled => DurationInSeconds > 0;
 }
