@@ -27,7 +27,7 @@ namespace Application.Common.Umbraco.Startup
                 {
                     var referer = context.Context.Request.Headers["Referer"].ToString();
                     var path = context.Context.Request.Path.ToString();
-                    var hasNoFormatParam = !context.Context.Request.Query.ContainsKey("noformat");
+                    var allowFormatConversion = !context.Context.Request.Query.ContainsKey("noformat");
 
                     // Do not convert images requested from the umbraco backoffice
                     if (referer.StartsWith($"{context.Context.Request.Scheme}://{context.Context.Request.Host}/umbraco"))
@@ -42,7 +42,7 @@ namespace Application.Common.Umbraco.Startup
                     }
 
                     // If we do not want to modify the original file (from the cms), remove the format command
-                    if (!hasNoFormatParam)
+                    if (!allowFormatConversion)
                     {
                         // The noformat query parameter keeps the original format by dropping any
                         // format command.
@@ -50,7 +50,7 @@ namespace Application.Common.Umbraco.Startup
                     }
 
                     // Convert to WebP format when supported
-                    if (hasNoFormatParam)
+                    if (allowFormatConversion)
                     {
                         if (context.Context.Request.GetTypedHeaders().Accept.Any(x => x.MediaType.Value == "image/webp")
                             && !context.Commands.Contains("webp")
